@@ -254,3 +254,24 @@ namespace Printa
         }
     }
 }
+
+namespace Printa
+{
+    /// <summary>ماسح ظاهر عند WIA.</summary>
+    internal sealed class ScannerInfo
+    {
+        public string Id = "";
+        public string Name = "";
+        public string Description = "";
+        public string Port = "";
+    }
+
+    /// <summary>نتيجة المسح: بايتات الصورة ومقاسها وسجل الخطوات.</summary>
+    internal sealed class ScanResult
+    {
+        public byte[] Bytes;
+        public int Width;
+        public int Height;
+        public string Log = "";
+    }
+}
