@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.IO;
+using System.Linq;
 
 namespace Printa
 {
@@ -56,10 +57,10 @@ namespace Printa
             using (var page = Compose(image, strokes))
             using (var doc = new PrintDocument())
             {
-                // With no queue named, PrintDocument already points at the default queue.
-                if (!string.IsNullOrEmpty(printer)) doc.PrinterSettings.PrinterName = printer;
-                if (!doc.PrinterSettings.IsValid)
-                    throw new InvalidOperationException("الطابعة \"" + (printer ?? "") + "\" مش متسطّبة على الجهاز.");
+                if (string.IsNullOrEmpty(printer)) printer = DeviceProbe.DefaultQueue();
+                if (!DeviceProbe.Queues().Contains(printer, StringComparer.OrdinalIgnoreCase))
+                    throw new InvalidOperationException("الطابعة \"" + printer + "\" مش متسطّبة على الجهاز.");
+                doc.PrinterSettings.PrinterName = printer;
 
                 doc.PrintController = new StandardPrintController();
                 doc.DocumentName = "Printa";
@@ -76,6 +77,8 @@ namespace Printa
                 {
                     // Scaled to fit the printable area, proportions kept, centred.
                     RectangleF area = e.PageSettings.PrintableArea;
+                    // Mono reports no printable area; the whole page stands in for it there.
+                    if (area.Width <= 0 || area.Height <= 0) area = e.PageBounds;
                     float scale = Math.Min(area.Width / page.Width, area.Height / page.Height);
                     float w = page.Width * scale, h = page.Height * scale;
                     e.Graphics.DrawImage(page, (area.Width - w) / 2, (area.Height - h) / 2, w, h);

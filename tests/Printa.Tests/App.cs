@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -45,12 +47,37 @@ namespace Printa.Tests
 
         public bool Exited => process.WaitForExit(0);
 
-        public JsonNode Call(string cmd, object args = null, int seconds = 30)
+        public JsonNode Call(string cmd, object args = null, int seconds = 30) => Reply(Send(cmd, args), seconds);
+
+        public string Send(string cmd, object args = null)
         {
             string id = (++lastId).ToString();
             process.StandardInput.WriteLine(JsonSerializer.Serialize(new { id, cmd, args = args ?? new { } }));
             process.StandardInput.Flush();
-            return Next(m => (string)m["id"] == id, seconds) ?? throw new TimeoutException(cmd + ": no reply");
+            return id;
+        }
+
+        public JsonNode Reply(string id, int seconds = 30) =>
+            Next(m => (string)m["id"] == id, seconds) ?? throw new TimeoutException("no reply to " + id);
+
+        /// <summary>Answers the file dialog that the program opens on the Xvfb display.</summary>
+        public static void AnswerFileDialog(string path)
+        {
+            Run("timeout", "20 xdotool search --sync --name \"^File name:$\"");
+            Run("xdotool", "type --delay 10 \"" + path + "\"");
+            Run("xdotool", "key Return");
+        }
+
+        /// <summary>A white PNG of that size, as base64.</summary>
+        public static string Png(int width, int height)
+        {
+            using (var bitmap = new Bitmap(width, height))
+            using (var ms = new MemoryStream())
+            {
+                using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.White);
+                bitmap.Save(ms, ImageFormat.Png);
+                return Convert.ToBase64String(ms.ToArray());
+            }
         }
 
         /// <summary>The next message that matches, or null when none comes in time.</summary>
