@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Text.Json.Nodes;
 
 namespace Printa
@@ -132,12 +133,12 @@ namespace Printa
         public static void FinishInstall(string[] args)
         {
             string target = args[1];
-            try
+            // Polled: Mono's WaitForExit returns at once for a process that isn't its own child.
+            for (int pid = int.Parse(args[2]); ; Thread.Sleep(200))
             {
-                using (var old = Process.GetProcessById(int.Parse(args[2])))
-                    old.WaitForExit();
+                try { using (Process.GetProcessById(pid)) { } }
+                catch (ArgumentException) { break; }
             }
-            catch (ArgumentException) { }
             foreach (string file in Directory.GetFiles(AppDir, "*", SearchOption.AllDirectories))
             {
                 string dest = Path.Combine(target, file.Substring(AppDir.Length + 1));

@@ -22,6 +22,8 @@ namespace Printa.Tests
                 Assert.Equal("الملف ده مش صورة أو بايظ.", Error(app, "print", new { image = "aGVsbG8=" }));
                 Assert.Equal("الرابط مش من صفحات HP أو مايكروسوفت.", Error(app, "openUrl", new { url = "https://example.com/" }));
                 Assert.Contains("activation", Error(app, "scan", new { dpi = 300, mode = "gray" }));
+                Assert.Equal("مسار النسخة الجديدة غير متوقع.", Error(app, "updateInstall", new { staged = App.Temp() }));
+                Assert.StartsWith("مش قادر أعرف فيه تحديث ولا لأ: http://127.0.0.1:9/", Error(app, "updateCheck"));
             }
         }
     }
