@@ -270,7 +270,7 @@ namespace Printa
 
             return new
             {
-                app = "1.0.2",
+                app = Updater.CurrentVersion,
                 webview2 = webView2,
                 os = Environment.OSVersion.VersionString,
                 dotnet = Environment.Version.ToString(),

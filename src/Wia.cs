@@ -253,10 +253,7 @@ namespace Printa
             return m.Length > 120 ? m.Substring(0, 120) : m;
         }
     }
-}
 
-namespace Printa
-{
     /// <summary>ماسح ظاهر عند WIA.</summary>
     internal sealed class ScannerInfo
     {
