@@ -217,7 +217,7 @@ namespace Printa
         {
             // Both a missing property and a rejected value throw. Each caller decides whether to
             // log the failure or ignore it.
-            dynamic prop = props.Item(id);
+            dynamic prop = props.Item(id.ToString());
             if (prop == null) throw new InvalidOperationException("الخاصية " + id + " مش موجودة.");
             prop.Value = value;
         }
