@@ -90,13 +90,11 @@ namespace Printa
                 return;
             }
 
-            string capId = id, capCmd = cmd;
-            JsonObject capArgs = a;
             var worker = new Thread(() =>
             {
                 string reply;
-                try { reply = Reply(capId, true, Dispatch(capCmd, capArgs), null); }
-                catch (Exception ex) { reply = Reply(capId, false, null, Describe(ex)); }
+                try { reply = Reply(id, true, Dispatch(cmd, a), null); }
+                catch (Exception ex) { reply = Reply(id, false, null, Describe(ex)); }
                 // BeginInvoke throws once the window handle is gone; the reply is then lost on
                 // purpose.
                 try { form.BeginInvoke(new Action(() => form.Post(reply))); } catch { }
@@ -652,7 +650,7 @@ namespace Printa
             };
         }
 
-        private async System.Threading.Tasks.Task StartAsync()
+        private async Task StartAsync()
         {
             try
             {

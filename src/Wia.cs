@@ -184,11 +184,10 @@ namespace Printa
         /// <summary>نقرأ بايتات الصورة بطريقتين: من الذاكرة، وإلا عن طريق ملف مؤقت.</summary>
         private static byte[] ReadBytes(dynamic image, List<string> log)
         {
-            dynamic file = image;
             try
             {
                 // An empty array is not accepted here; it falls through to the temp-file path.
-                byte[] direct = (byte[])file.FileData.BinaryData;
+                byte[] direct = (byte[])image.FileData.BinaryData;
                 if (direct != null && direct.Length > 0) return direct;
             }
             catch (Exception ex) { log.Add("binarydata " + Short(ex)); }
@@ -197,7 +196,7 @@ namespace Printa
             string tmp = Path.Combine(Path.GetTempPath(), "printa-scan-" + Guid.NewGuid().ToString("N") + ".img");
             try
             {
-                file.SaveFile(tmp);
+                image.SaveFile(tmp);
                 if (File.Exists(tmp))
                 {
                     byte[] bytes = File.ReadAllBytes(tmp);
