@@ -26,7 +26,7 @@ namespace Printa
     internal sealed class Bridge
     {
         private readonly MainForm form;
-        private readonly string webView2;
+        private readonly string webView2Version;
         public string LastSignature = "";
 
         // Counts running scan/print/save jobs; the background update check
@@ -44,10 +44,10 @@ namespace Printa
             "h10032.www1.hp.com", "downloads.example"
         };
 
-        public Bridge(MainForm form, string webView2)
+        public Bridge(MainForm form, string webView2Version)
         {
             this.form = form;
-            this.webView2 = webView2;
+            this.webView2Version = webView2Version;
             // The starting signature is taken here so the first watch tick compares against the
             // state at startup. If this probe fails the value stays empty, and the first tick then
             // reports a change.
@@ -229,14 +229,14 @@ namespace Printa
             }
             catch (Exception ex) { log.Add("WIA: " + Describe(ex)); }
 
-            string scanMatch = "";
+            string model = "";
             // The model name prefers a USBPRINT node, then any device whose name contains "HP". It
             // stays empty if neither exists.
             foreach (var d in devices)
-                if (d.IsPrinterNode && d.Name.Length > 0) { scanMatch = d.Name; break; }
-            if (scanMatch.Length == 0)
+                if (d.IsPrinterNode && d.Name.Length > 0) { model = d.Name; break; }
+            if (model.Length == 0)
                 foreach (var d in devices)
-                    if (d.Name.IndexOf("HP", StringComparison.OrdinalIgnoreCase) >= 0) { scanMatch = d.Name; break; }
+                    if (d.Name.IndexOf("HP", StringComparison.OrdinalIgnoreCase) >= 0) { model = d.Name; break; }
 
             // Whether a print queue for the printer is installed at all.
             bool hasQueue = false;
@@ -263,13 +263,13 @@ namespace Printa
             return new
             {
                 app = Updater.CurrentVersion,
-                webview2 = webView2,
+                webview2 = webView2Version,
                 os = Environment.OSVersion.VersionString,
                 dotnet = Environment.Version.ToString(),
                 arch = RuntimeInformation.OSArchitecture.ToString(),
 
                 plugged = devices.Count > 0,
-                model = scanMatch,
+                model = model,
                 queues = queues,
                 defaultQueue = deflt,
                 hasQueue = hasQueue,
@@ -560,13 +560,13 @@ namespace Printa
                             Problem = Convert.ToString(m["ConfigManagerErrorCode"]) ?? "",
                             IsPrinterNode = printNode
                         };
-                        var vv = VidPid.Match(pnp);
-                        if (vv.Success)
+                        var ids = VidPid.Match(pnp);
+                        if (ids.Success)
                         {
                             // Upper-cased so the same device reads identically whatever case the
                             // ID uses.
-                            row.Vid = vv.Groups[1].Value.ToUpperInvariant();
-                            row.Pid = vv.Groups[2].Value.ToUpperInvariant();
+                            row.Vid = ids.Groups[1].Value.ToUpperInvariant();
+                            row.Pid = ids.Groups[2].Value.ToUpperInvariant();
                         }
                         rows.Add(row);
                     }
